@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using SatelliteSim.Pages.ListenPages;
+
+namespace SatelliteSim.Pages.Settings
+{
+    /// <summary>
+    /// Appearance.xaml 的交互逻辑
+    /// </summary>
+    public partial class Appearance : UserControl
+    {
+        public Appearance()
+        {
+            InitializeComponent();
+            this.DataContext = new AppearanceViewModel();
+        }
+        private void ListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            Object selectItem = myListBox.SelectedItem;
+
+            FileStream aFile = new FileStream("AccentColors.ini", FileMode.OpenOrCreate);
+
+
+            //写到文本  
+            StreamWriter sw = new StreamWriter(aFile);
+            // Writes the selected item's ToString text; a null selection writes an empty line.
+            sw.WriteLine(selectItem);
+            // Closing the writer flushes buffered text to AccentColors.ini.
+            sw.Close();
+            aFile.Close();
+        }
+
+        bool fist = true;
+        bool fistColor = true;
+
+        private void unitConboBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            // The first text change only copies Orbit.w1.unitstatic into the box; each later
+            // change is saved and shown.
+            if (fist)
+            {
+                unitTextBox.Text = Orbit.w1.unitstatic;
+                fist = false;
+
+            }
+            else
+            {
+
+
+
+                FileStream aFile = new FileStream("Config.ini", FileMode.OpenOrCreate);
+
+
+                //写到文本  
+                StreamWriter sw = new StreamWriter(aFile);
+                sw.WriteLine(unitTextBox.Text);
+                sw.Close();
+                aFile.Close();
+
+
+
+                // Updates the unit label on the main orbit view.
+                Orbit.w1.Unit.Content = "单位：" + unitTextBox.Text;
+            }
+        }
+    }
+}
