@@ -430,7 +430,7 @@ namespace SatelliteSim.Pages.ListenPages
 					}
 					else
 					{
-						comBuadrate.SelectedIndex = 12;
+						comBuadrate.SelectedIndex = 11;
 					}
 					return;
 				}
@@ -1102,7 +1102,7 @@ namespace SatelliteSim.Pages.ListenPages
 				catch (Exception ex)
 				{
 					FirstFloor.ModernUI.Windows.Controls.ModernDialog.ShowMessage("ID：" + ex.Message, "警告", MessageBoxButton.OK);
-					IDSlider.Text = "1";
+					CAN_ComID.Text = "1";
 					return;
 				}
 				if (TextBoxID > 256)
