@@ -13,7 +13,6 @@ namespace FirstFloor.ModernUI.Windows.Controls
         {
             SizeToContent = SizeToContent.WidthAndHeight;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            ResizeMode = ResizeMode.NoResize;
             CloseButton = new Button { Content = "关闭", MinWidth = 80, Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Right };
             CloseButton.Click += (sender, e) => Close();
             DockPanel.SetDock(CloseButton, Dock.Bottom);
