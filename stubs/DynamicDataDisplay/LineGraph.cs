@@ -1,6 +1,5 @@
 // Stand-in for DynamicDataDisplay's LineGraph and AddLineGraph (the package is not served here):
 // the source's points as one line, scaled to fill the graph and redrawn as points arrive.
-using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
