@@ -327,8 +327,7 @@ namespace LinePlot.Pages.ListenPages
                     Console.WriteLine("长度不够");
                 }
 
-                // A failed match only queues the failure on the UI thread. This thread keeps
-                // running until the queued delegate calls Abort on it.
+                // A failed match queues the failure on the UI thread and ends the upload here.
                 if (setindex != 8)
                 {
                     txtReceive.Dispatcher.BeginInvoke(
@@ -342,6 +341,7 @@ namespace LinePlot.Pages.ListenPages
                             }
                         ),
                     null);
+                    return;
                 }
                 int bytesRead;
                 do
@@ -413,9 +413,7 @@ namespace LinePlot.Pages.ListenPages
                             ),
                         null);
                         Console.WriteLine(packetNumber + "-未接收到ACK");
-                        // Leaving the loop here still falls through to the end marker and the "成功"
-                        // update below, unless the queued Abort arrives first.
-                        break;
+                        return;
                     }
 
                     // fileSizenum includes packet 0 and the closing packet. For example, a
@@ -469,9 +467,17 @@ namespace LinePlot.Pages.ListenPages
             }
             catch (TimeoutException)
             {
-                // The timeout is rethrown as a plain Exception on this worker thread, where
-                // nothing catches it.
-                throw new Exception("其他错误！");
+                // A timeout ends the upload and is shown in the dialog.
+                txtReceive.Dispatcher.BeginInvoke(
+                    new Action(
+                        delegate
+                        {
+                            txtReceive.Text = "其他错误！";
+                            CloseButton.IsEnabled = true;
+                        }
+                    )
+                );
+                return;
             }
             finally
             {
@@ -560,6 +566,7 @@ namespace LinePlot.Pages.ListenPages
                             }
                         ),
                     null);
+                    return;
                 }
                 // After the ACK for packet 0, the receiver sends 0x43 again to request the data
                 // packets.
@@ -579,6 +586,7 @@ namespace LinePlot.Pages.ListenPages
                             }
                         ),
                     null);
+                    return;
                 }
 
                 int bytesRead;
@@ -622,6 +630,7 @@ namespace LinePlot.Pages.ListenPages
                                 }
                             ),
                         null);
+                        return;
                     }
 
                     percent = (int)((packetNumber) * 100 / fileSizenum);//进度条
@@ -673,7 +682,16 @@ namespace LinePlot.Pages.ListenPages
             }
             catch (TimeoutException)
             {
-                throw new Exception("其他错误！");
+                txtReceive.Dispatcher.BeginInvoke(
+                    new Action(
+                        delegate
+                        {
+                            txtReceive.Text = "其他错误！";
+                            CloseButton.IsEnabled = true;
+                        }
+                    )
+                );
+                return;
             }
             finally
             {
