@@ -137,6 +137,7 @@ namespace LinePlot.Pages.ListenPages
                 0x0B,0x00,0x00,0x00,0x00,0x7A,0xAA,0x0D,0x0A
             };
             int packetNumber = 0;
+            int packetCount = 0;
             int invertedPacketNumber;
             byte[] databin = new byte[1024];
             byte[] CRC = new byte[2];
@@ -360,6 +361,7 @@ namespace LinePlot.Pages.ListenPages
 
                     //再次发送信息包时重新计算包编号
                     packetNumber++;
+                    packetCount++;
                     // The packet number is one byte on the wire, so it wraps from 255 back to 0.
                     // For example, the 256th data packet is sent as 0 with an inverted number of
                     // 0xff.
@@ -419,15 +421,14 @@ namespace LinePlot.Pages.ListenPages
                     // fileSizenum includes packet 0 and the closing packet. For example, a
                     // 3000-byte file gives 3000 / 1024 + 2 = 4, so data packet 2 shows 2 * 100 / 4
                     // = 50%.
-                    percent = (int)((packetNumber) * 100 / fileSizenum);//进度条
+                    percent = (int)((packetCount) * 100 / fileSizenum);//进度条
                     progressBar1.Dispatcher.BeginInvoke(
                         new Action(
                             delegate//lambda
                             {
                                 // The bar's Maximum was set to fileSizenum in
-                                // sendYmodemInitialPacket. After the wrap at 255, the value drops
-                                // back toward zero.
-                                progressBar1.Value = packetNumber;
+                                // sendYmodemInitialPacket.
+                                progressBar1.Value = packetCount;
                                 txtReceive.Text = percent + "%";
                             }
                         )
@@ -439,11 +440,14 @@ namespace LinePlot.Pages.ListenPages
                 // This reuses the short frame from CANsendYmodemPacket with 0x04 as its single
                 // payload byte, which is the YMODEM end-of-transmission marker. The frame is
                 // shared state, so its byte 7 stays 0x04 until the next packet sets it again.
+                // As on the serial path, it is sent twice: the receiver answers the first.
                 YmmTop[7] = 0x04;
                 //完成传送之后发送结束标志
                 Orbit.serialPort1.Write(YmmTop, 0, YmmTop.Length);
+                System.Threading.Thread.Sleep(50);
+                Orbit.serialPort1.Write(YmmTop, 0, YmmTop.Length);
 
-                int packetNumberUI = packetNumber;
+                int packetNumberUI = packetCount;
                 //计算值为零的文件终止信息包使用1024字节的数据包
                 packetNumber = 0;
                 //反向值可按照‘0XFF - packetNumber’方式计算
@@ -506,6 +510,7 @@ namespace LinePlot.Pages.ListenPages
             byte CmpBt;
 
             int packetNumber = 0;
+            int packetCount = 0;
             int invertedPacketNumber;
             byte[] databin = new byte[1024];
             byte[] CRC = new byte[2];
@@ -603,6 +608,7 @@ namespace LinePlot.Pages.ListenPages
                             databin[j] = 0;
                     //再次发送信息包时重新计算包编号
                     packetNumber++;
+                    packetCount++;
                     if (packetNumber > 255)
                     {
                         packetNumber = packetNumber - 256;
@@ -633,12 +639,12 @@ namespace LinePlot.Pages.ListenPages
                         return;
                     }
 
-                    percent = (int)((packetNumber) * 100 / fileSizenum);//进度条
+                    percent = (int)((packetCount) * 100 / fileSizenum);//进度条
                     progressBar1.Dispatcher.BeginInvoke(
                         new Action(
                             delegate//lambda
                             {
-                                progressBar1.Value = packetNumber;
+                                progressBar1.Value = packetCount;
                                 txtReceive.Text = percent + "%";
                             }
                         )
@@ -656,7 +662,7 @@ namespace LinePlot.Pages.ListenPages
                 Orbit.serialPort1.Write(new byte[] { 0x04 }, 0, 1);
 
                 System.Threading.Thread.Sleep(50);
-                int packetNumberUI = packetNumber;
+                int packetNumberUI = packetCount;
                 //计算值为零的文件终止信息包使用1024字节的数据包
                 packetNumber = 0;
                 //反向值可按照‘0XFF - packetNumber’方式计算
