@@ -215,6 +215,7 @@ namespace LinePlot.Pages.ListenPages
                         thread1.Abort();
                         Orbit.serialPort1.Close();
                     }));
+                    return;
                 }
                 do
                 {
@@ -260,7 +261,7 @@ namespace LinePlot.Pages.ListenPages
                         state = 0;
                         if (j > 9)
                         {
-                            for (i = 0; i < j; i++)
+                            for (i = 0; i + 7 < j; i++)
                             {
                                 //02 收到回复包
                                 if (buffer2[i] == 0x41)
@@ -280,7 +281,7 @@ namespace LinePlot.Pages.ListenPages
                     {
                         txtReceive.Dispatcher.BeginInvoke(new Action(() => { txtReceive.Text = packetNumber + "-ACK"; OKButton.Content = "关闭"; OKButton.IsEnabled = true; thread1.Abort(); Orbit.serialPort1.Close(); }));
                         Console.WriteLine(packetNumber + "-未接收到ACK");
-                        break;
+                        return;
                     }
                     percent = packetNumber * 100 / fileSizenum;
                     progressBar1.Dispatcher.BeginInvoke(new Action(() => { progressBar1.Value = packetNumber; txtReceive.Text = percent + "%"; }));
@@ -294,6 +295,8 @@ namespace LinePlot.Pages.ListenPages
                 Thread.Sleep(50);
                 YmmTop[7] = 0X04;
                 Orbit.serialPort1.Write(YmmTop, 0, YmmTop.Length);//写如终止标志0X04
+                Thread.Sleep(50);
+                Orbit.serialPort1.Write(YmmTop, 0, YmmTop.Length);
                 int packetNumberUI = packetNumber;
                 //发送EOT--结束符(CAN双发)
                 packetNumber = 0;
@@ -308,12 +311,12 @@ namespace LinePlot.Pages.ListenPages
             }
             catch (System.TimeoutException ex)
             {
-                throw new Exception("其他错误！");
+                txtReceive.Dispatcher.BeginInvoke(new Action(() => { txtReceive.Text = "其他错误！"; OKButton.Content = "关闭"; OKButton.IsEnabled = true; }));
+                return;
             }
             finally
             {
-                // The file is closed on every exit path, including a TimeoutException that is
-                // rethrown as a general exception.
+                // The file is closed on every exit path, including a TimeoutException.
                 fileStream.Close();
                 isrepeat = 0;
             }
@@ -376,6 +379,7 @@ namespace LinePlot.Pages.ListenPages
                         thread1.Abort();
                         Orbit.serialPort1.Close();
                     }));
+                    return;
                 }
                 byte ss = (byte)Orbit.serialPort1.ReadByte();
                 Console.WriteLine(ss);
@@ -390,6 +394,7 @@ namespace LinePlot.Pages.ListenPages
                         thread1.Abort();
                         Orbit.serialPort1.Close();
                     }));
+                    return;
                 }
                 do
                 {
@@ -441,6 +446,7 @@ namespace LinePlot.Pages.ListenPages
                             thread1.Abort();
                             Orbit.serialPort1.Close();
                         }));
+                        return;
                     }
                     percent = packetNumber * 100 / fileSizenum;
                     progressBar1.Dispatcher.BeginInvoke(new Action(() => { progressBar1.Value = packetNumber; txtReceive.Text = percent + "%"; }));
@@ -473,7 +479,8 @@ namespace LinePlot.Pages.ListenPages
             }
             catch (System.TimeoutException ex)
             {
-                throw new Exception("其他错误！");
+                txtReceive.Dispatcher.BeginInvoke(new Action(() => { txtReceive.Text = "其他错误！"; OKButton.Content = "关闭"; OKButton.IsEnabled = true; }));
+                return;
             }
             finally
             {
