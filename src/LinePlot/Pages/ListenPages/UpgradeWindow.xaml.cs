@@ -76,6 +76,7 @@ namespace LinePlot.Pages.ListenPages
             byte[] YmmTail = { 0x41, 0x54, 0x01, 0, 0, 0, 8, 0x55, 0x0B, 0, 0, 0, 0, 0x7A, 0xAA, 0x0D, 0x0A };
             int isrepeat = 0;
             int packetNumber = 0;
+            int packetCount = 0;
             int invertedPacketNumber = 0xFF;
             int j;
 
@@ -239,6 +240,7 @@ namespace LinePlot.Pages.ListenPages
                     // complement is always 0xFF minus the number, for example 256 -> 0 with
                     // complement 0xFF.
                     packetNumber++;
+                    packetCount++;
                     if (packetNumber <= 0xFF)
                     {
                         invertedPacketNumber = 0XFF - packetNumber;
@@ -283,8 +285,8 @@ namespace LinePlot.Pages.ListenPages
                         Console.WriteLine(packetNumber + "-未接收到ACK");
                         return;
                     }
-                    percent = packetNumber * 100 / fileSizenum;
-                    progressBar1.Dispatcher.BeginInvoke(new Action(() => { progressBar1.Value = packetNumber; txtReceive.Text = percent + "%"; }));
+                    percent = packetCount * 100 / fileSizenum;
+                    progressBar1.Dispatcher.BeginInvoke(new Action(() => { progressBar1.Value = packetCount; txtReceive.Text = percent + "%"; }));
                     // A read shorter than 1024 bytes means the last block has been sent, so the
                     // loop stops without another read.
                     if (1024 != offset)
@@ -297,7 +299,7 @@ namespace LinePlot.Pages.ListenPages
                 Orbit.serialPort1.Write(YmmTop, 0, YmmTop.Length);//写如终止标志0X04
                 Thread.Sleep(50);
                 Orbit.serialPort1.Write(YmmTop, 0, YmmTop.Length);
-                int packetNumberUI = packetNumber;
+                int packetNumberUI = packetCount;
                 //发送EOT--结束符(CAN双发)
                 packetNumber = 0;
                 invertedPacketNumber = 0xFF;
@@ -335,6 +337,7 @@ namespace LinePlot.Pages.ListenPages
         {
             int state = 0;
             int packetNumber = 0;
+            int packetCount = 0;
             int invertedPacketNumber = 0xFF;
             byte[] databin = new byte[1024];
             byte[] CRC = new byte[2];
@@ -418,6 +421,7 @@ namespace LinePlot.Pages.ListenPages
                     // The block number is sent as one byte and wraps from 255 back to 0. The
                     // complement is always 0xFF minus the number.
                     packetNumber++;
+                    packetCount++;
                     if (packetNumber <= 0xFF)
                     {
                         invertedPacketNumber = 0XFF - packetNumber;
@@ -448,8 +452,8 @@ namespace LinePlot.Pages.ListenPages
                         }));
                         return;
                     }
-                    percent = packetNumber * 100 / fileSizenum;
-                    progressBar1.Dispatcher.BeginInvoke(new Action(() => { progressBar1.Value = packetNumber; txtReceive.Text = percent + "%"; }));
+                    percent = packetCount * 100 / fileSizenum;
+                    progressBar1.Dispatcher.BeginInvoke(new Action(() => { progressBar1.Value = packetCount; txtReceive.Text = percent + "%"; }));
                     if (1024 != offset)
                     {
                         break;
@@ -462,7 +466,7 @@ namespace LinePlot.Pages.ListenPages
                 Orbit.serialPort1.ReadByte();
                 Orbit.serialPort1.Write(new byte[] { 0X04 }, 0, 1);
                 Thread.Sleep(50);
-                int packetNumberUI = packetNumber;
+                int packetNumberUI = packetCount;
                 //发送EOT--结束符(CAN双发)
 
                 packetNumber = 0;
