@@ -1943,6 +1943,7 @@ namespace SatelliteSim.Pages.ListenPages
 							comNumber.IsEnabled = true;
 							openCom.Content = "打开接口";
 						}));
+						return;
 					}
 					do
 					{
@@ -1980,7 +1981,7 @@ namespace SatelliteSim.Pages.ListenPages
 						receiveCount = 0;
 						if (databits2 > 9)       //满足CAN包大小
 						{
-							for (int i = 0; i < databits2; i++)
+							for (int i = 0; i + 7 < databits2; i++)
 							{
 								if (Yrecbuff2[i] == 0x41)//包头2个字节
 								{
@@ -2009,7 +2010,7 @@ namespace SatelliteSim.Pages.ListenPages
 								openCom.Content = "打开接口";
 							}));
 							Console.WriteLine(packetNumber1 + "-未接收到ACK");
-							break;
+							return;
 						}
 					} while (1024 == dataSize);
 					Thread.Sleep(50);
@@ -2027,7 +2028,8 @@ namespace SatelliteSim.Pages.ListenPages
 				}
 				catch (TimeoutException)
 				{
-					throw new Exception("其他错误！");
+					this.Dispatcher.BeginInvoke(new Action(() => { txtReceive.Text = "其他错误！"; }));
+					return;
 				}
 			}
 			finally
@@ -2078,6 +2080,7 @@ namespace SatelliteSim.Pages.ListenPages
 						comNumber.IsEnabled = true;
 						openCom.Content = "打开接口";
 					}));
+					return;
 				}
 				// After acknowledging block 0, the receiver sends a second 'C' to ask for the
 				// first data block.
@@ -2093,6 +2096,7 @@ namespace SatelliteSim.Pages.ListenPages
 						comNumber.IsEnabled = true;
 						openCom.Content = "打开接口";
 					}));
+					return;
 				}
 				do
 				{
@@ -2129,6 +2133,7 @@ namespace SatelliteSim.Pages.ListenPages
 							comNumber.IsEnabled = true;
 							openCom.Content = "打开接口";
 						}));
+						return;
 					}
 				} while (1024 == dataSize);
 				serialPort1.Write(new byte[] { 0x04 }, 0, 1);//发送EOT		
@@ -2141,7 +2146,8 @@ namespace SatelliteSim.Pages.ListenPages
 			}
 			catch (TimeoutException)
 			{
-				throw new Exception("其他错误！");
+				this.Dispatcher.BeginInvoke(new Action(() => { txtReceive.Text = "其他错误！"; }));
+				return;
 			}
 			finally
 			{
