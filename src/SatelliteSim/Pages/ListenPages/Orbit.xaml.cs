@@ -2014,8 +2014,11 @@ namespace SatelliteSim.Pages.ListenPages
 						}
 					} while (1024 == dataSize);
 					Thread.Sleep(50);
-					// YmmTop's payload byte becomes EOT (0x04), wrapped in one CAN frame.
+					// YmmTop's payload byte becomes EOT (0x04), wrapped in one CAN frame. As on the
+					// serial link, it is sent twice: the receiver answers the first.
 					YmmTop[7] = 0x04;
+					serialPort1.Write(YmmTop, 0, YmmTop.Length);
+					Thread.Sleep(50);
 					serialPort1.Write(YmmTop, 0, YmmTop.Length);
 					int Crcpacket = packetNumber1;
 					//依次写入头、序号、反序号
@@ -2137,6 +2140,10 @@ namespace SatelliteSim.Pages.ListenPages
 					}
 				} while (1024 == dataSize);
 				serialPort1.Write(new byte[] { 0x04 }, 0, 1);//发送EOT		
+				Thread.Sleep(50);
+				serialPort1.ReadByte();//读取应答码
+				serialPort1.Write(new byte[] { 0x04 }, 0, 1);
+				Thread.Sleep(50);
 				int Crcpacket = packetNumber;
 				packetNumber = 0x00;//依次写入头、序号、反序号
 				invertedPacketNumber = (255 - packetNumber);//序号反码
