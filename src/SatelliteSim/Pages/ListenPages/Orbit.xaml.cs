@@ -628,11 +628,11 @@ namespace SatelliteSim.Pages.ListenPages
 								else if (buf[i] == 0x19) state = 8;                                   //偏移距离回复
 								break;
 							case 2:
-								// Measurement frame 55 07 b2 b3 b4 b5 crc AA. The first 0xAA after
-								// the header is taken as the tail, and the checks assume the 0x55
-								// sits seven bytes before it. The checksum covers the command byte
-								// and the four bytes after it.
-								if (buf[i] == 0xAA)
+								// Measurement frame 55 07 b2 b3 b4 b5 crc AA. The tail is the 0xAA
+								// with the 0x55 0x07 header seven bytes before it, so a data byte
+								// 0xAA is passed over. The checksum covers the command byte and the
+								// four bytes after it.
+								if (buf[i] == 0xAA && i >= 7 && buf[i - 7] == 0x55 && buf[i - 6] == 0x07)
 								{
 									if (buf[i - 1] == verifyData(buf, i - 6, 5)) //数据校验
 									{
@@ -666,7 +666,9 @@ namespace SatelliteSim.Pages.ListenPages
 								}
 								break;
 							case 4:
-								if (buf[i] == 0xAA)
+								// The second frame's tail is eight bytes after the seam, so a data
+								// byte 0xAA is passed over.
+								if (buf[i] == 0xAA && i >= 15 && buf[i - 8] == 0xAA && buf[i - 7] == 0x55)
 								{
 									// With i on the second frame's 0xAA, the second frame spans i
 									// - 7 to i and the first spans i - 15 to i - 8. Each checksum
@@ -702,7 +704,7 @@ namespace SatelliteSim.Pages.ListenPages
 								}
 								break;
 							case 6:
-								if (buf[i] == 0xAA)
+								if (buf[i] == 0xAA && i >= 7 && buf[i - 7] == 0x55 && buf[i - 6] == 0x11)
 								{
 									state = 10;
 									if (buf[i - 1] == verifyData(buf, i - 6, 5))
