@@ -1589,6 +1589,7 @@ namespace SatelliteSim.Pages.ListenPages
 				if (TextBoxHZ > 8000)
 				{
 					FirstFloor.ModernUI.Windows.Controls.ModernDialog.ShowMessage("测量频率设置超出范围[1 - 8000]", "警告", MessageBoxButton.OK);
+					return;
 				}
 				// The rate goes big-endian into bytes 4 and 5, e.g. 1000 → 03 E8. The template's
 				// bytes are overwritten, and byte 6 is recomputed over bytes 1 to 5.
@@ -1641,6 +1642,7 @@ namespace SatelliteSim.Pages.ListenPages
 				if (TextBoxID > 256)
 				{
 					FirstFloor.ModernUI.Windows.Controls.ModernDialog.ShowMessage("ID设置超出范围[1 - 256]", "警告", MessageBoxButton.OK);
+					return;
 				}
 				// E.g. ID 5 → byte 5 = 0x05.
 				sendData[5] = (byte)TextBoxID;
@@ -2565,6 +2567,7 @@ namespace SatelliteSim.Pages.ListenPages
 				if ((Math.Abs(TextBoxDis) > 500))              //偏移设备超过500mm或超过-500mm出错
 				{
 					FirstFloor.ModernUI.Windows.Controls.ModernDialog.ShowMessage("偏移距离设置超出范围[-500 -- +500]mm", "警告", MessageBoxButton.OK);
+					return;
 				}
 				// Signed 16-bit offset in two's complement, high byte first, e.g. -10 → FF F6 and
 				// 300 → 01 2C.
