@@ -490,6 +490,7 @@ namespace SatelliteSim.Pages.ListenPages
 						comBuadrate.IsEnabled = true;
 						CAN_ComID.IsEnabled = true;
 						threadReceiveSub.Abort();
+						serialPort1.Close();
 					}
 
 				}
