@@ -1408,7 +1408,7 @@ namespace SatelliteSim.Pages.ListenPages
 				PuTongMoShi.IsChecked = true;
 				PixhawkMoShi.IsChecked = false;
 				serialPort1.Write(sendData, 0, sendData.Length);
-				dataMode = 1;
+				dataMode = 0;
 				ByteLength = 0x08;                                                             //设备信息返回长度（8）
 				txtReceive.Dispatcher.Invoke(new Action(() =>
 				{
