@@ -25,10 +25,10 @@ namespace SatelliteSim
                 FileStream fs = new FileStream("AccentColors.ini", FileMode.OpenOrCreate);
                 StreamReader sr = new StreamReader(fs);
                 string s = sr.ReadLine();
-                // A missing, empty or unparsable first line throws here and falls to the default.
-                Color c = (Color)ColorConverter.ConvertFromString(s);
                 sr.Close();
                 fs.Close();
+                // A missing, empty or unparsable first line throws here and falls to the default.
+                Color c = (Color)ColorConverter.ConvertFromString(s);
                 AppearanceManager.Current.AccentColor = c;
             }
             catch 
