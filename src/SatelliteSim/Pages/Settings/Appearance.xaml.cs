@@ -20,7 +20,7 @@ namespace SatelliteSim.Pages.Settings
         {
             Object selectItem = myListBox.SelectedItem;
 
-            FileStream aFile = new FileStream("AccentColors.ini", FileMode.OpenOrCreate);
+            FileStream aFile = new FileStream("AccentColors.ini", FileMode.Create);
 
 
             //写到文本  
@@ -50,7 +50,7 @@ namespace SatelliteSim.Pages.Settings
 
 
 
-                FileStream aFile = new FileStream("Config.ini", FileMode.OpenOrCreate);
+                FileStream aFile = new FileStream("Config.ini", FileMode.Create);
 
 
                 //写到文本  
