@@ -472,15 +472,7 @@ namespace LinePlot.Pages.ListenPages
             catch (TimeoutException)
             {
                 // A timeout ends the upload and is shown in the dialog.
-                txtReceive.Dispatcher.BeginInvoke(
-                    new Action(
-                        delegate
-                        {
-                            txtReceive.Text = "其他错误！";
-                            CloseButton.IsEnabled = true;
-                        }
-                    )
-                );
+                txtReceive.Dispatcher.BeginInvoke(new Action(delegate { txtReceive.Text = "其他错误！"; CloseButton.IsEnabled = true; }));
                 return;
             }
             finally
@@ -688,15 +680,7 @@ namespace LinePlot.Pages.ListenPages
             }
             catch (TimeoutException)
             {
-                txtReceive.Dispatcher.BeginInvoke(
-                    new Action(
-                        delegate
-                        {
-                            txtReceive.Text = "其他错误！";
-                            CloseButton.IsEnabled = true;
-                        }
-                    )
-                );
+                txtReceive.Dispatcher.BeginInvoke(new Action(delegate { txtReceive.Text = "其他错误！"; CloseButton.IsEnabled = true; }));
                 return;
             }
             finally
