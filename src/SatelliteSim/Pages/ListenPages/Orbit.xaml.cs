@@ -197,7 +197,7 @@ namespace SatelliteSim.Pages.ListenPages
 			Configfs.Close();
 			// Nothing is selected in comNumber yet, so Text is empty and the serial lists load.
 			// COM_CANbpsDownClosed switches the lists once a CAN entry is picked.
-			if (comNumber.Text.ToString().IndexOf("CAN") == 0)                                      //映射的是CAN口
+			if (comNumber.Text.IndexOf("CAN") == 0)                                      //映射的是CAN口
 			{
 				comBuadrate.ItemsSource = COMCANBPSList;
 				comBuadrate.SelectedIndex = 13;
@@ -222,7 +222,6 @@ namespace SatelliteSim.Pages.ListenPages
 		/// </summary>
 		private void searchDevicesRegistry()
 		{
-			string[] str = SerialPort.GetPortNames();
 			ManagementObjectCollection.ManagementObjectEnumerator ObjectEnum = null;
 			string strData = "";
 			ManagementObjectSearcher comObjSearch = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM WIN32_PnPEntity");
@@ -406,9 +405,9 @@ namespace SatelliteSim.Pages.ListenPages
 					// A CAN entry is the adapter's own COM port under another name, e.g. CAN5
 					// opens COM5. The adapter link always runs at 115200; the selected CAN rate is
 					// sent to the adapter later by USB_CANComBps.
-					if (comNumber.Text.ToString().IndexOf("CAN") == 0)                                      //映射的是CAN口
+					if (comNumber.Text.IndexOf("CAN") == 0)                                      //映射的是CAN口
 					{
-						COM_CANStr = comNumber.Text.ToString().Replace("CAN", "COM");
+						COM_CANStr = comNumber.Text.Replace("CAN", "COM");
 						serialPort1.PortName = COM_CANStr;
 						serialPort1.BaudRate = 115200;
 					}
@@ -424,7 +423,7 @@ namespace SatelliteSim.Pages.ListenPages
 				catch (Exception ex)                                                                        //异常抛出
 				{
 					FirstFloor.ModernUI.Windows.Controls.ModernDialog.ShowMessage("波特率：" + ex.Message, "警告", MessageBoxButton.OK);
-					if (comNumber.Text.ToString().IndexOf("CAN") == 0)                                      //映射的是CAN口
+					if (comNumber.Text.IndexOf("CAN") == 0)                                      //映射的是CAN口
 					{
 						comBuadrate.SelectedIndex = 13;
 					}
@@ -459,7 +458,7 @@ namespace SatelliteSim.Pages.ListenPages
 					{
 						// The UI thread blocks in these sleeps and in AutoSettings: about 250 ms
 						// in serial mode and about 570 ms in CAN mode.
-						if (comNumber.Text.ToString().IndexOf("CAN") == 0)                                      //映射的是CAN口
+						if (comNumber.Text.IndexOf("CAN") == 0)                                      //映射的是CAN口
 						{
 							PortMode = 0x01;
 							USB_CANComID();
@@ -1091,16 +1090,15 @@ namespace SatelliteSim.Pages.ListenPages
 		{
 			if (serialPort1.IsOpen == true)
 			{
-				Action callback = null;
 				int TextBoxID = 0x00;
 				string USB_IDStr = "";
 				try
 				{
-					CAN_ComID.Dispatcher.Invoke(callback = () =>
+					CAN_ComID.Dispatcher.Invoke(new Action(() =>
 					{
 						USB_IDStr = "AT+CAN_FRAMEFORMAT=1,0," + CAN_ComID.Text + ",0";    //设置CAN的ID
 						TextBoxID = int.Parse(CAN_ComID.Text);
-					});
+					}));
 				}
 				catch (Exception ex)
 				{
@@ -1136,16 +1134,15 @@ namespace SatelliteSim.Pages.ListenPages
 		{
 			if (serialPort1.IsOpen == true)
 			{
-				Action callback = null;
 				int TextBoxID = 0x00;
 				string USB_IDStr = "";
 				try
 				{
-					IDSlider.Dispatcher.Invoke(callback = () =>
+					IDSlider.Dispatcher.Invoke(new Action(() =>
 					{
 						USB_IDStr = "AT+CAN_FRAMEFORMAT=1,0," + IDSlider.Text + ",0";    //设置CAN的ID
 						TextBoxID = int.Parse(IDSlider.Text);
-					});
+					}));
 				}
 				catch (Exception ex)
 				{
@@ -1375,7 +1372,7 @@ namespace SatelliteSim.Pages.ListenPages
 			int i, j;
 			for (j = sta; (len--) != 0;)
 			{
-				crc = crc ^ (int)(buf[j++]);
+				crc = crc ^ buf[j++];
 				for (i = 8; i > 0; --i)
 				{
 					if ((crc & 0x80) != 0)
@@ -1572,14 +1569,13 @@ namespace SatelliteSim.Pages.ListenPages
 			XuanZeKuang.BorderBrush = System.Windows.Media.Brushes.LightGray;
 			if (serialPort1.IsOpen == true)
 			{
-				Action callback = null;
 				int TextBoxHZ = 0x00;
 				try
 				{
-					M1Slider.Dispatcher.Invoke(callback = () =>
+					M1Slider.Dispatcher.Invoke(new Action(() =>
 					{
 						TextBoxHZ = int.Parse(M1Slider.Text);
-					});
+					}));
 				}
 				catch (Exception ex)
 				{
@@ -1594,7 +1590,7 @@ namespace SatelliteSim.Pages.ListenPages
 				}
 				// The rate goes big-endian into bytes 4 and 5, e.g. 1000 → 03 E8. The template's
 				// bytes are overwritten, and byte 6 is recomputed over bytes 1 to 5.
-				sendData[4] = (byte)((Int16)TextBoxHZ >> 8);
+				sendData[4] = (byte)(TextBoxHZ >> 8);
 				sendData[5] = (byte)TextBoxHZ;
 				CRC8value[0] = sendData[1];
 				CRC8value[1] = sendData[2];
@@ -1625,14 +1621,13 @@ namespace SatelliteSim.Pages.ListenPages
 			XuanZeKuang.BorderBrush = System.Windows.Media.Brushes.LightGray;
 			if (serialPort1.IsOpen == true)
 			{
-				Action callback = null;
 				int TextBoxID = 0x00;
 				try
 				{
-					M1Slider.Dispatcher.Invoke(callback = () =>
+					M1Slider.Dispatcher.Invoke(new Action(() =>
 					{
 						TextBoxID = int.Parse(IDSlider.Text);
-					});
+					}));
 				}
 				catch (Exception ex)
 				{
@@ -1964,7 +1959,7 @@ namespace SatelliteSim.Pages.ListenPages
 						{
 							for (int i = bytesRead; i < 1024; ++i)
 							{
-								databin[i] = (byte)0;
+								databin[i] = 0;
 							}
 						}
 						packetNumber1 += 1;//序号
@@ -2025,7 +2020,6 @@ namespace SatelliteSim.Pages.ListenPages
 					serialPort1.Write(YmmTop, 0, YmmTop.Length);
 					Thread.Sleep(50);
 					serialPort1.Write(YmmTop, 0, YmmTop.Length);
-					int Crcpacket = packetNumber1;
 					//依次写入头、序号、反序号
 					packetNumber1 = 0x00;
 					invertedPacketNumber = (255 - packetNumber1);//序号反码
@@ -2093,7 +2087,7 @@ namespace SatelliteSim.Pages.ListenPages
 				// After acknowledging block 0, the receiver sends a second 'C' to ask for the
 				// first data block.
 				var endSign = (byte)serialPort1.ReadByte();
-				Console.WriteLine((int)endSign);
+				Console.WriteLine(endSign);
 				if (endSign != 0x43)
 				{
 					this.txtReceive.Dispatcher.BeginInvoke(new Action(() =>
@@ -2149,7 +2143,6 @@ namespace SatelliteSim.Pages.ListenPages
 				serialPort1.ReadByte();//读取应答码
 				serialPort1.Write(new byte[] { 0x04 }, 0, 1);
 				Thread.Sleep(50);
-				int Crcpacket = packetNumber;
 				packetNumber = 0x00;//依次写入头、序号、反序号
 				invertedPacketNumber = (255 - packetNumber);//序号反码
 				databin = new byte[1024];//1024 数据
@@ -2192,10 +2185,8 @@ namespace SatelliteSim.Pages.ListenPages
 			serialPort1.Write(YmmTop, 0, YmmTop.Length);
 			Thread.Sleep((50));
 			byte[] strs = { (byte)packetNumber, (byte)invertedPacketNumber };//序号
-			byte[] Data = new byte[2 + dataSize];
-			Data = strs.Concat(databin).ToArray();
-			byte[] Data1 = new byte[2 + dataSize + crcSize];
-			Data1 = (Data.Concat(CRC)).ToArray();
+			byte[] Data = strs.Concat(databin).ToArray();
+			byte[] Data1 = Data.Concat(CRC).ToArray();
 			// For a 1028-byte body, Yf = 128 full frames of 17 bytes and Yy = 4 bytes left over.
 			int Yf = Data1.Length / 8;
 			int Yy = Data1.Length % 8;
@@ -2255,15 +2246,15 @@ namespace SatelliteSim.Pages.ListenPages
 			int fLength = int.Parse(fileLength);//转十进制数
 			Console.WriteLine(fLength);
 			int i;
-			for (i = 0; i < fileName.Length && fileName.ToCharArray()[i] != '\0'; ++i)
+			for (i = 0; i < fileName.Length && fileName[i] != '\0'; ++i)
 			{
-				databin[i] = (byte)fileName.ToCharArray()[i];
+				databin[i] = (byte)fileName[i];
 			}
 			databin[i] = 0x00;
 			int j;
-			for (j = 0; j < fileLength.Length && fileLength.ToCharArray()[j] != '\0'; ++j)
+			for (j = 0; j < fileLength.Length && fileLength[j] != '\0'; ++j)
 			{
-				databin[i + 1 + j] = (byte)fileLength.ToCharArray()[j];
+				databin[i + 1 + j] = (byte)fileLength[j];
 			}
 			databin[i + 1 + j] = 0x00;
 			int dex = i + 1 + j + 1;//防止文件名和文件大小打包数据过大
@@ -2302,7 +2293,6 @@ namespace SatelliteSim.Pages.ListenPages
 		{
 			string[] str = SerialPort.GetPortNames();
 			comNumber.Items.Clear();  //清楚原有的
-			int a = Convert.ToInt32(comNumber.SelectedIndex);
 			comNumber.SelectedIndex = port;
 			searchDevicesRegistry();
 			foreach (string s in str)
@@ -2325,7 +2315,7 @@ namespace SatelliteSim.Pages.ListenPages
 						comNumber.Items.Add(s);
 					}
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					continue;
 				}
@@ -2338,7 +2328,7 @@ namespace SatelliteSim.Pages.ListenPages
 		/// </summary>
 		private void COM_CANbpsDownClosed(object sender, EventArgs e) //当点开下拉时
 		{
-			if (comNumber.Text.ToString().IndexOf("CAN") == 0)                                      //映射的是CAN口
+			if (comNumber.Text.IndexOf("CAN") == 0)                                      //映射的是CAN口
 			{
 				comBuadrate.ItemsSource = COMCANBPSList;
 				comBuadrate.SelectedIndex = 13;
@@ -2358,10 +2348,9 @@ namespace SatelliteSim.Pages.ListenPages
 		{
 			try
 			{
-				int a = Convert.ToInt32(comNumber.SelectedIndex);
-				detectionSerialPort(a);
+				detectionSerialPort(comNumber.SelectedIndex);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				MessageBox.Show("找不到可用的接口");
 				return;
@@ -2395,7 +2384,6 @@ namespace SatelliteSim.Pages.ListenPages
 			XuanZeKuang.BorderBrush = System.Windows.Media.Brushes.LightGray;
 			if (serialPort1.IsOpen == true)
 			{
-				Action callback = null;
 				byte[] sendData = { 0x55, 0x12, 0x00, 0x00, 0x00, 0x00, 0x00, 0xAA };
 				int BPSComboBox = 13;
 				CAN_BPS.Dispatcher.Invoke(new Action(() =>
@@ -2548,16 +2536,15 @@ namespace SatelliteSim.Pages.ListenPages
 			XuanZeKuang.BorderBrush = System.Windows.Media.Brushes.LightGray;
 			if (serialPort1.IsOpen == true)
 			{
-				Action callback = null;
 				short TextBoxDis = 0x00;
 				try
 				{
-					OffsetDisSlider.Dispatcher.Invoke(callback = () =>
+					OffsetDisSlider.Dispatcher.Invoke(new Action(() =>
 					{
 						// Empty input, values outside -32768 to 32767, or a '-' that is not in
 						// front make short.Parse throw; the catch then resets the box to 0.
 						TextBoxDis = short.Parse(OffsetDisSlider.Text);
-					});
+					}));
 				}
 				catch (Exception ex)
 				{
