@@ -421,7 +421,7 @@ namespace LinePlot.Pages.ListenPages
                     // fileSizenum includes packet 0 and the closing packet. For example, a
                     // 3000-byte file gives 3000 / 1024 + 2 = 4, so data packet 2 shows 2 * 100 / 4
                     // = 50%.
-                    percent = (int)((packetCount) * 100 / fileSizenum);//进度条
+                    percent = packetCount * 100 / fileSizenum;//进度条
                     progressBar1.Dispatcher.BeginInvoke(
                         new Action(
                             delegate//lambda
@@ -631,7 +631,7 @@ namespace LinePlot.Pages.ListenPages
                         return;
                     }
 
-                    percent = (int)((packetCount) * 100 / fileSizenum);//进度条
+                    percent = packetCount * 100 / fileSizenum;//进度条
                     progressBar1.Dispatcher.BeginInvoke(
                         new Action(
                             delegate//lambda
@@ -729,12 +729,9 @@ namespace LinePlot.Pages.ListenPages
             serialpre[0] = (byte)packetNumber;
             serialpre[1] = (byte)invertedPacketNumber;
 
-            byte[] temp = new byte[2 + dataSize];//根据串口数据封装YmmByte数据包格式
-            // The new arrays created on the lines above are replaced by Concat. The result is
-            // always 2 + databin.Length + CRC.Length bytes long.
-            temp = serialpre.Concat(databin).ToArray();
-            byte[] temp1 = new byte[2 + dataSize + crcSize];
-            temp1 = temp.Concat(CRC).ToArray();//Linq合并Byte[]
+            byte[] temp = serialpre.Concat(databin).ToArray();//根据串口数据封装YmmByte数据包格式
+            // The result is always 2 + databin.Length + CRC.Length bytes long.
+            byte[] temp1 = temp.Concat(CRC).ToArray();//Linq合并Byte[]
 
             // For a 1024-byte block, 2 + 1024 + 2 = 1028 bytes gives 128 full frames and 4 bytes
             // left over.
@@ -812,14 +809,14 @@ namespace LinePlot.Pages.ListenPages
             );
             //将文件名添加到信息包的数据块中
             int i;
-            for (i = 0; i < fileName.Length && fileName.ToCharArray()[i] != '\0'; i++)
-                databin[i] = (byte)fileName.ToCharArray()[i];
+            for (i = 0; i < fileName.Length && fileName[i] != '\0'; i++)
+                databin[i] = (byte)fileName[i];
             databin[i] = 0;
 
             //计算可以传输文件的数据量    获取文件大小字节前的填充
             int j;
-            for (j = 0; j < fileSizeStr.Length && fileSizeStr.ToCharArray()[j] != '\0'; j++)
-                databin[i + 1 + j] = (byte)fileSizeStr.ToCharArray()[j];
+            for (j = 0; j < fileSizeStr.Length && fileSizeStr[j] != '\0'; j++)
+                databin[i + 1 + j] = (byte)fileSizeStr[j];
             databin[i + 1 + j] = 0;
 
 

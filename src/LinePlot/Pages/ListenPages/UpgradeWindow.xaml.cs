@@ -220,9 +220,7 @@ namespace LinePlot.Pages.ListenPages
                 }
                 do
                 {
-                    int offset = 0;
-
-                    offset = fileStream.Read(databin, 0, 1024);
+                    int offset = fileStream.Read(databin, 0, 1024);
                     if (offset == 0)
                     {
                         break;
@@ -311,7 +309,7 @@ namespace LinePlot.Pages.ListenPages
                 percent = (packetNumberUI + 1) * 100 / fileSizenum;
                 progressBar1.Dispatcher.BeginInvoke(new Action(() => { progressBar1.Value = packetNumberUI + 1; txtReceive.Text = percent + "%"; }));
             }
-            catch (System.TimeoutException ex)
+            catch (System.TimeoutException)
             {
                 txtReceive.Dispatcher.BeginInvoke(new Action(() => { txtReceive.Text = "其他错误！"; OKButton.Content = "关闭"; OKButton.IsEnabled = true; }));
                 return;
@@ -324,7 +322,6 @@ namespace LinePlot.Pages.ListenPages
             }
             txtReceive.Dispatcher.BeginInvoke(new Action(() =>
             {
-                txtReceive.Text = "成功";
                 txtReceive.Text = "成功";
                 OKButton.Content = "关闭";
                 OKButton.IsEnabled = true;
@@ -401,9 +398,7 @@ namespace LinePlot.Pages.ListenPages
                 }
                 do
                 {
-                    int offset = 0;
-
-                    offset = fileStream.Read(databin, 0, 1024);
+                    int offset = fileStream.Read(databin, 0, 1024);
 
                     if (offset == 0)
                     {
@@ -481,7 +476,7 @@ namespace LinePlot.Pages.ListenPages
                 percent = (packetNumberUI + 1) * 100 / fileSizenum;
                 progressBar1.Dispatcher.BeginInvoke(new Action(() => { progressBar1.Value = packetNumberUI + 1; txtReceive.Text = percent + "%"; }));
             }
-            catch (System.TimeoutException ex)
+            catch (System.TimeoutException)
             {
                 txtReceive.Dispatcher.BeginInvoke(new Action(() => { txtReceive.Text = "其他错误！"; OKButton.Content = "关闭"; OKButton.IsEnabled = true; }));
                 return;
@@ -493,7 +488,6 @@ namespace LinePlot.Pages.ListenPages
             }
             txtReceive.Dispatcher.BeginInvoke(new Action(() =>
             {
-                txtReceive.Text = "成功";
                 txtReceive.Text = "成功";
                 OKButton.Content = "关闭";
                 OKButton.IsEnabled = true;
@@ -518,12 +512,10 @@ namespace LinePlot.Pages.ListenPages
             byte[] barray = new byte[2];
             barray[0] = (byte)packetNumber;
             barray[1] = (byte)invertedPacketNumber;
-            byte[] b = new byte[2 + dataSize];
-            b = barray.Concat(databin).ToArray();
+            byte[] b = barray.Concat(databin).ToArray();
 
             //dataSize = 单个包负载字节数1024
-            byte[] ymcData = new byte[2 + dataSize + crcSize];
-            ymcData = b.Concat(CRC).ToArray();
+            byte[] ymcData = b.Concat(CRC).ToArray();
 
             // The YMODEM packet is cut into 8-byte CAN payloads. With 2 header bytes, 1024 data
             // bytes and 2 CRC bytes it is 1028 bytes: 128 full frames and a remainder of 4.
@@ -585,15 +577,15 @@ namespace LinePlot.Pages.ListenPages
             // Header block layout is the file name, a 0 byte, the file size as decimal text, then
             // a 0 byte, with the rest zero-filled. Each char is cast to byte, so only its low 8
             // bits are sent.
-            for (i = 0; i < filename1.Length && filename1.ToCharArray()[i] != '\0'; ++i)
+            for (i = 0; i < filename1.Length && filename1[i] != '\0'; ++i)
             {
-                databin[i] = (byte)filename1.ToCharArray()[i];
+                databin[i] = (byte)filename1[i];
             }
             databin[i] = 0;
             int j;
-            for (j = 0; j < filesize.Length && filesize.ToCharArray()[j] != '\0'; ++j)
+            for (j = 0; j < filesize.Length && filesize[j] != '\0'; ++j)
             {
-                databin[i + 1 + j] = (byte)filesize.ToCharArray()[j];
+                databin[i + 1 + j] = (byte)filesize[j];
             }
             databin[i + 1 + j] = 0;
             for (int k = i + 1 + j + 1; k < dataSize; ++k)
