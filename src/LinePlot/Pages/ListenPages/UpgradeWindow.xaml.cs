@@ -33,7 +33,7 @@ namespace LinePlot.Pages.ListenPages
             // The button stays disabled until the transfer ends or fails, so the dialog is not
             // closed in the middle of a transfer.
             OKButton.IsEnabled = false;
-            if(Orbit.PortMode == 0)
+            if(Orbit.PortMode == ComPortMode.UART)
             {
                 byte[] jsoncmd = { 0x55, 0x0B, 0x00, 0x00, 0x00, 0x00, 0x7A, 0xAA };
                 Orbit.serialPort1.Write(jsoncmd, 0, jsoncmd.Length);
@@ -598,7 +598,7 @@ namespace LinePlot.Pages.ListenPages
             // receiver checks the full 1024-byte block.
             CRC = crcCalculator.ComputeChecksumBytes(databin);
 
-            if (Orbit.PortMode == 0)
+            if (Orbit.PortMode == ComPortMode.UART)
             {
                 sendYmodemPacket(STX, packetNumber, invertedPacketNumber, databin, dataSize, CRC, crcSize);
             }
@@ -612,7 +612,7 @@ namespace LinePlot.Pages.ListenPages
         {
             Crc16Ccitt crcCalculator = new Crc16Ccitt(InitialCrcValue.Zeros);
             CRC = crcCalculator.ComputeChecksumBytes(databin);
-            if (Orbit.PortMode == 0)
+            if (Orbit.PortMode == ComPortMode.UART)
             {
                 sendYmodemPacket(STX, packetNumber, invertedPacketNumber, databin, dataSize, CRC, crcSize);
             }

@@ -42,7 +42,7 @@ namespace SatelliteSim.Pages.ListenPages
 		ObservableDataSource<Point> dataSourceLine3;
 		LineGraph graphLine3 = new LineGraph();
 		double[] filter_buf = new double[9];
-		public static byte PortMode = 0x00;         //当为0时为USB转串口，为1时为USB转CAN
+		public static byte PortMode = ComPortMode.UART;         //当为0时为USB转串口，为1时为USB转CAN
 		List<string> CANstrData = new List<string>();
 		/// <summary>
 		/// The CAN lists follow codes 1 to 16 in order, so index + 1 is the code. SetTTLBPSList
@@ -468,7 +468,7 @@ namespace SatelliteSim.Pages.ListenPages
 						}
 						else
 						{
-							PortMode = 0x00;
+							PortMode = ComPortMode.UART;
 						}
 						// Stops any stream still running so the identity reply is not mixed with
 						// measurement frames. The timer started next gives the device two seconds
@@ -2265,7 +2265,7 @@ namespace SatelliteSim.Pages.ListenPages
 			Crc16Ccitt crc16 = new Crc16Ccitt(InitialCrcValue.Zeros);
 			CRC = crc16.ComputeChecksumBytes(databin);
 			// PortMode picks raw serial or CAN-wrapped sending and has to match the link in use.
-			if (PortMode == 0x00)
+			if (PortMode == ComPortMode.UART)
 				sendYmodemPacket(STX, packetNumber, invertedPacketNumber, databin, dataSize, CRC, crcSize);
 			else
 				CANsendYmodemPacket(STX, packetNumber, invertedPacketNumber, databin, dataSize, CRC, crcSize);
@@ -2278,7 +2278,7 @@ namespace SatelliteSim.Pages.ListenPages
 		{
 			Crc16Ccitt crc16 = new Crc16Ccitt(InitialCrcValue.Zeros);
 			CRC = crc16.ComputeChecksumBytes(databin);
-			if (PortMode == 0x00)
+			if (PortMode == ComPortMode.UART)
 				sendYmodemPacket(STX, packetNumber, invertedPacketNumber, databin, dataSize, CRC, crcSize);
 			else
 				CANsendYmodemPacket(STX, packetNumber, invertedPacketNumber, databin, dataSize, CRC, crcSize);
@@ -2476,7 +2476,7 @@ namespace SatelliteSim.Pages.ListenPages
 						serialPort1.DiscardInBuffer();
 
 						serialPort1.Write(sendData, 0, sendData.Length);
-						if (BPSComboBox == 0)
+						if (BPSComboBox == (int)baudrate.AutoBPS)
 						{
 							this.Dispatcher.Invoke(new Action(() => { txtReceive.Text = "自适应波特率"; }));
 						}
