@@ -49,7 +49,7 @@ namespace SatelliteSim
             {
                 Orbit.serialPort1.Close();
             }
-            Orbit.w1.stop();
+            Orbit.instance.stop();
             // The process has to end here because the shutdown mode keeps it alive after the last
             // window closes.
             System.Environment.Exit(0);

@@ -28,7 +28,7 @@ namespace SatelliteSim.Pages.ListenPages
 			get;
 			protected set;
 		}
-		public static Orbit w1;
+		public static Orbit instance;
 		/// <summary>
 		/// Shared by the UI thread, the receive thread and the upload code; only one of them may
 		/// read the port at a time.
@@ -150,7 +150,7 @@ namespace SatelliteSim.Pages.ListenPages
 			comNumber.AddHandler(Orbit.MouseLeftButtonDownEvent, new MouseButtonEventHandler(comNumber_ButtonDown), true);
 			comBuadrate.AddHandler(Orbit.MouseLeftButtonDownEvent, new MouseButtonEventHandler(comNumber_ButtonDown), true);
 			CAN_ComID.AddHandler(Orbit.MouseLeftButtonDownEvent, new MouseButtonEventHandler(comNumber_ButtonDown), true);
-			w1 = this;
+			instance = this;
 			dtimer.Interval = TimeSpan.FromSeconds(2);
 			dtimer.Tick += new EventHandler(timer_Tick);
 			// Fills CANstrData first so the loop below can tell adapter ports from plain serial

@@ -37,11 +37,11 @@ namespace SatelliteSim.Pages.Settings
 
         private void unitConboBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // The first text change only copies Orbit.w1.unitstatic into the box; each later
+            // The first text change only copies Orbit.instance.unitstatic into the box; each later
             // change is saved and shown.
             if (fist)
             {
-                unitTextBox.Text = Orbit.w1.unitstatic;
+                unitTextBox.Text = Orbit.instance.unitstatic;
                 fist = false;
 
             }
@@ -62,7 +62,7 @@ namespace SatelliteSim.Pages.Settings
 
 
                 // Updates the unit label on the main orbit view.
-                Orbit.w1.Unit.Content = "单位：" + unitTextBox.Text;
+                Orbit.instance.Unit.Content = "单位：" + unitTextBox.Text;
             }
         }
     }
