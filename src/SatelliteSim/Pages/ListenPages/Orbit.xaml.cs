@@ -257,7 +257,7 @@ namespace SatelliteSim.Pages.ListenPages
 		/// </summary>
 		private void timer_Tick(object sender, EventArgs e)
 		{
-			AotuBZ = 0x00;
+			AutoBZ = 0x00;
 			dtimer.Stop();
 			Dispatcher.Invoke(new Action(() =>
 			{
@@ -528,23 +528,23 @@ namespace SatelliteSim.Pages.ListenPages
 		Thread thread2 = null;
 		DispatcherTimer dtimer = new DispatcherTimer();
 		DispatcherTimer dtimer2 = new DispatcherTimer();
-		private delegate void HandleInterfaceUpdateDelagate2(double[] data,string text);
-		private HandleInterfaceUpdateDelagate2 interfaceUpdateHandle2;
+		private delegate void HandleInterfaceUpdateDelegate(double[] data,string text);
+		private HandleInterfaceUpdateDelegate interfaceUpdateHandle;
 		/// <summary>
 		/// Set by the reader: 1 measurement ready, 2 text read, 4 identity reply, 0 otherwise.
 		/// </summary>
 		private byte dataMode = 0x00;
 		int ByteLength = 0x08;                                  //有效包的字节长度
-		int AotuBZ = 0x00;                       //是否检测设备型号的标志位
+		int AutoBZ = 0x00;                       //是否检测设备型号的标志位
 
 		/// <summary>
-		/// Sends the identity query (0x01) with AotuBZ set, so a valid reply completes the connect
+		/// Sends the identity query (0x01) with AutoBZ set, so a valid reply completes the connect
 		/// handshake. ByteLength goes to 16 before the write so the reader waits for both reply
 		/// frames instead of taking the first one alone.
 		/// </summary>
 		private void AutoSettings()                                 //连接设备上电只发送一次
 		{
-			AotuBZ = 0x01;
+			AutoBZ = 0x01;
 			byte[] sendData = { 0x55, 0x01, 0x00, 0x00, 0x00, 0x00, 0xD3, 0xAA };
 			if (serialPort1.IsOpen == true)
 			{
@@ -753,8 +753,8 @@ namespace SatelliteSim.Pages.ListenPages
 						// next frame once it returns.
 						if (dataMode == 1)
 						{
-							interfaceUpdateHandle2 = new HandleInterfaceUpdateDelagate2(display);
-							this.Dispatcher.Invoke(interfaceUpdateHandle2, Distance, text);
+							interfaceUpdateHandle = new HandleInterfaceUpdateDelegate(display);
+							this.Dispatcher.Invoke(interfaceUpdateHandle, Distance, text);
 							dataMode = 0;
 							state = 0;
 						}
@@ -774,8 +774,8 @@ namespace SatelliteSim.Pages.ListenPages
 									if (num.Length == 4 || num.Length == 5)
 									{
 										Distance[2] = Convert.ToSingle(num); //要比较是否大于0
-										interfaceUpdateHandle2 = new HandleInterfaceUpdateDelagate2(display);
-										this.Dispatcher.Invoke(interfaceUpdateHandle2, Distance, Distance[2].ToString("f2"));
+										interfaceUpdateHandle = new HandleInterfaceUpdateDelegate(display);
+										this.Dispatcher.Invoke(interfaceUpdateHandle, Distance, Distance[2].ToString("f2"));
 									}
 								}
 							}
@@ -985,13 +985,13 @@ namespace SatelliteSim.Pages.ListenPages
 								// only two bytes.
 								this.Dispatcher.Invoke(new Action(() => { SheBeiXinHao.Text = SheBeiXinXiStr + " V" + buf[i - 11].ToString() + "." + buf[i - 10].ToString(); }));
 							}
-							// A valid model answer while AotuBZ is set completes the connect
+							// A valid model answer while AutoBZ is set completes the connect
 							// handshake. It stops the two-second timer before the timer can report
 							// 未连接.
-							if (SheBeiXinXiStr != "设备型号错误" && AotuBZ == 0x01)
+							if (SheBeiXinXiStr != "设备型号错误" && AutoBZ == 0x01)
 							{
 								dtimer.Stop();
-								AotuBZ = 0x00;
+								AutoBZ = 0x00;
 								this.Dispatcher.Invoke(new Action(() => { txtReceive.Text = "已连接"; SheBeiXinXiStr = ""; }));
 							}
 							// Format byte 1 means binary frames read eight bytes at a time. Any
