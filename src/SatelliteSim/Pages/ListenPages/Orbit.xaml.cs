@@ -1788,9 +1788,9 @@ namespace SatelliteSim.Pages.ListenPages
 		/// </summary>
 		private void CanYmodemUploadFile()
 		{
-			int packetNumber1 = 0;//序号
+			int packetNumber = 0;//序号
 			Byte[] YMhand = { 0x41, 0x54, 0x01, 0x00, 0x00, 0x00, 0x08, 0x55, 0x0B, 0x00, 0x00, 0x00, 0x00, 0x7A, 0xAA, 0x0D, 0x0A };
-			int invertedPacketNumber = (255 - packetNumber1);//序号反码
+			int invertedPacketNumber = (255 - packetNumber);//序号反码
 			byte[] databin = new byte[1024];//1024 数据
 			byte[] CRC = new byte[2];//CRC码
 			int dataSize = 1024;//数据长度
@@ -1800,8 +1800,8 @@ namespace SatelliteSim.Pages.ListenPages
 			byte[] OpenInCAN = { 0x41, 0x54, 0x2B, 0x43, 0x47, 0x0D, 0x0A };
 			serialPort1.Write(OpenInCAN, 0, OpenInCAN.Length);
 			Thread.Sleep((50));
-			byte[] ExitInCAN = { 0x41, 0x54, 0x2B, 0x41, 0x54, 0x0D, 0x0A };
-			serialPort1.Write(ExitInCAN, 0, ExitInCAN.Length);
+			byte[] ATInCAN = { 0x41, 0x54, 0x2B, 0x41, 0x54, 0x0D, 0x0A };
+			serialPort1.Write(ATInCAN, 0, ATInCAN.Length);
 			string path = PathText;
 			FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
 			Thread.Sleep((50));
@@ -1875,7 +1875,7 @@ namespace SatelliteSim.Pages.ListenPages
 						Thread.Sleep(10);//最大值时 1024*1024/9
 					} while (findEnd == 0);
 					Thread.Sleep((30));
-					sendYmodemInitialPacket(0x02, packetNumber1, invertedPacketNumber, databin, dataSize, path, fileStream, CRC, crcSize);
+					sendYmodemInitialPacket(0x02, packetNumber, invertedPacketNumber, databin, dataSize, path, fileStream, CRC, crcSize);
 					// Block 0's ACK must be queued within these 500 ms; the input is read once and
 					// not polled again.
 					Thread.Sleep((500));
@@ -1962,19 +1962,19 @@ namespace SatelliteSim.Pages.ListenPages
 								databin[i] = 0;
 							}
 						}
-						packetNumber1 += 1;//序号
+						packetNumber += 1;//序号
 										   //序号为数据包的序号（低8字节，开始为01，到255，再回到00），
 										   //循环发送，序号为00表示传输结束。接收方收到后，先用255减去序号，
 										   //如果与反序号相同，接收数据，否则丢弃
-						if (packetNumber1 > 255)
+						if (packetNumber > 255)
 						{
-							packetNumber1 -= 256;
+							packetNumber -= 256;
 						}
-						Console.WriteLine(packetNumber1);
-						invertedPacketNumber = 255 - packetNumber1;
+						Console.WriteLine(packetNumber);
+						invertedPacketNumber = 255 - packetNumber;
 						Crc16Ccitt crc16 = new Crc16Ccitt(InitialCrcValue.Zeros);//校验码
 						CRC = crc16.ComputeChecksumBytes(databin);
-						CANsendYmodemPacket(0x02, packetNumber1, invertedPacketNumber, databin, dataSize, CRC, crcSize);
+						CANsendYmodemPacket(0x02, packetNumber, invertedPacketNumber, databin, dataSize, CRC, crcSize);
 						int databits2 = serialPort1.BytesToRead;
 						byte[] Yrecbuff2 = new byte[databits2];
 						serialPort1.Read(Yrecbuff2, 0, databits2);
@@ -2003,13 +2003,13 @@ namespace SatelliteSim.Pages.ListenPages
 						{
 							this.txtReceive.Dispatcher.BeginInvoke(new Action(() =>
 							{
-								txtReceive.Text = packetNumber1 + "-未接收到ACK";
+								txtReceive.Text = packetNumber + "-未接收到ACK";
 								thread1.Abort();
 								serialPort1.Close();
 								comNumber.IsEnabled = true;
 								openCom.Content = "打开接口";
 							}));
-							Console.WriteLine(packetNumber1 + "-未接收到ACK");
+							Console.WriteLine(packetNumber + "-未接收到ACK");
 							return;
 						}
 					} while (1024 == dataSize);
@@ -2021,12 +2021,12 @@ namespace SatelliteSim.Pages.ListenPages
 					Thread.Sleep(50);
 					serialPort1.Write(YmmTop, 0, YmmTop.Length);
 					//依次写入头、序号、反序号
-					packetNumber1 = 0x00;
-					invertedPacketNumber = (255 - packetNumber1);//序号反码
+					packetNumber = 0x00;
+					invertedPacketNumber = (255 - packetNumber);//序号反码
 					databin = new byte[1024];//1024 数据
 					CRC = new byte[2];//CRC码
 					// An all-zero block 0 ends the YMODEM batch.
-					sendYmodemClosingPacket(0x02, packetNumber1, invertedPacketNumber, databin, dataSize, CRC, crcSize);
+					sendYmodemClosingPacket(0x02, packetNumber, invertedPacketNumber, databin, dataSize, CRC, crcSize);
 				}
 				catch (TimeoutException)
 				{
