@@ -32,17 +32,17 @@ namespace SatelliteSim.Pages.Settings
             aFile.Close();
         }
 
-        bool fist = true;
-        bool fistColor = true;
+        bool first = true;
+        bool firstColor = true;
 
         private void unitConboBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             // The first text change only copies Orbit.instance.unitstatic into the box; each later
             // change is saved and shown.
-            if (fist)
+            if (first)
             {
                 unitTextBox.Text = Orbit.instance.unitstatic;
-                fist = false;
+                first = false;
 
             }
             else
