@@ -35,8 +35,8 @@ namespace LinePlot.Pages.ListenPages
             OKButton.IsEnabled = false;
             if(Orbit.PortMode == ComPortMode.UART)
             {
-                byte[] jsoncmd = { 0x55, 0x0B, 0x00, 0x00, 0x00, 0x00, 0x7A, 0xAA };
-                Orbit.serialPort1.Write(jsoncmd, 0, jsoncmd.Length);
+                byte[] sendData = { 0x55, 0x0B, 0x00, 0x00, 0x00, 0x00, 0x7A, 0xAA };
+                Orbit.serialPort1.Write(sendData, 0, sendData.Length);
                 // The pause lets the device react to the command, and the discard drops whatever
                 // it sent back so the handshake loop does not see those bytes.
                 Thread.Sleep(1000);
@@ -74,7 +74,7 @@ namespace LinePlot.Pages.ListenPages
             int state = 0;
 
             byte[] YmmTail = { 0x41, 0x54, 0x01, 0, 0, 0, 8, 0x55, 0x0B, 0, 0, 0, 0, 0x7A, 0xAA, 0x0D, 0x0A };
-            int isrepeat = 0;
+            int findEnd = 0;
             int packetNumber = 0;
             int packetCount = 0;
             int invertedPacketNumber = 0xFF;
@@ -90,8 +90,8 @@ namespace LinePlot.Pages.ListenPages
             byte[] CanmodemAT = { 0x41, 0x54, 0x2B, 0x41, 0x54, 0x0D, 0x0A };
             Orbit.serialPort1.Write(CanmodemAT, 0, CanmodemAT.Length);
 
-            string path1 = Orbit.PathText;
-            FileStream fileStream = new FileStream(path1, FileMode.Open, FileAccess.Read);
+            string path = Orbit.PathText;
+            FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
 
             Thread.Sleep(50);
             //发送准备信号清空缓存
@@ -101,7 +101,7 @@ namespace LinePlot.Pages.ListenPages
                 Dtimer.Start();
                 // The end marker is re-sent every 20 ms until a reply frame has been parsed. The
                 // timer ends the wait after 10 seconds.
-                while (isrepeat != 1)//更改写法##防止未接收.
+                while (findEnd != 1)//更改写法##防止未接收.
                 {
                     j = Orbit.serialPort1.BytesToRead;
                     // Parsing starts only once more than 9 bytes are buffered, so a partly
@@ -146,8 +146,8 @@ namespace LinePlot.Pages.ListenPages
                                     if (buffer[i] == 67)
                                     {
                                         // Setting i = j ends the scan after 'C' has been found,
-                                        // and isrepeat = 1 ends the polling loop.
-                                        s = 8; i = j; isrepeat = 1;
+                                        // and findEnd = 1 ends the polling loop.
+                                        s = 8; i = j; findEnd = 1;
                                         Dtimer.Stop();
                                     }
                                     else
@@ -162,7 +162,7 @@ namespace LinePlot.Pages.ListenPages
                     Thread.Sleep(20);
                 }
                 Thread.Sleep(30);
-                sendYmodemInitialPacket(0x02, packetNumber, invertedPacketNumber, databin, 1024, path1, fileStream, CRC, 2);
+                sendYmodemInitialPacket(0x02, packetNumber, invertedPacketNumber, databin, 1024, path, fileStream, CRC, 2);
 
                 // The wait gives the reply to the header packet time to arrive, because
                 // BytesToRead is sampled only once and is not waited on.
@@ -318,7 +318,7 @@ namespace LinePlot.Pages.ListenPages
             {
                 // The file is closed on every exit path, including a TimeoutException.
                 fileStream.Close();
-                isrepeat = 0;
+                findEnd = 0;
             }
             txtReceive.Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -341,8 +341,8 @@ namespace LinePlot.Pages.ListenPages
             //文件打开放到前面防止read数据
             byte[] Ymmc = { 0x55, 0x0B, 0,0,0,0, 0x7A, 0xAA };
 
-            string path1 = Orbit.PathText;
-            FileStream fileStream = new FileStream(path1, FileMode.Open, FileAccess.Read);
+            string path = Orbit.PathText;
+            FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
 
             try
             {
@@ -365,7 +365,7 @@ namespace LinePlot.Pages.ListenPages
                     Thread.Sleep(10);
                 }
                 //u的主
-                sendYmodemInitialPacket(0X02, packetNumber, invertedPacketNumber, databin, 1024, path1, fileStream, CRC, 2);
+                sendYmodemInitialPacket(0X02, packetNumber, invertedPacketNumber, databin, 1024, path, fileStream, CRC, 2);
                 // After the header packet the receiver must send ACK and then 'C' before data
                 // blocks are accepted.
                 if (Orbit.serialPort1.ReadByte() != 0x06)
@@ -520,7 +520,7 @@ namespace LinePlot.Pages.ListenPages
             // The YMODEM packet is cut into 8-byte CAN payloads. With 2 header bytes, 1024 data
             // bytes and 2 CRC bytes it is 1028 bytes: 128 full frames and a remainder of 4.
             int loop = ymcData.Length / 8;//根据字节计算循环扇区个数
-            int mainder = ymcData.Length % 8;//计算余下不整一个扇区内的字节数
+            int remainder = ymcData.Length % 8;//计算余下不整一个扇区内的字节数
             // Byte 6 holds the payload length of the frame. It is reset to 8 here because an
             // earlier short tail frame may have left a smaller value in the shared Ymmdata buffer.
             Ymmdata[6] = 0x08;//全部由M_DATA组成
@@ -535,19 +535,19 @@ namespace LinePlot.Pages.ListenPages
                 }
                 Orbit.serialPort1.Write(Ymmdata, 0, Ymmdata.Length);
             }
-            if (mainder != 0)//不整个扇区组数据包发送
+            if (remainder != 0)//不整个扇区组数据包发送
             {
-                for (int k = 0; k < mainder; k++)
+                for (int k = 0; k < remainder; k++)
                 {
                     Ymmdata[7 + k] = ymcData[loop * 8 + k];
                 }
                 // In the short tail frame the two terminator bytes are moved to sit right after
-                // the data, and only 9 + mainder bytes are written. For a remainder of 4 that is
+                // the data, and only 9 + remainder bytes are written. For a remainder of 4 that is
                 // 13 bytes.
-                Ymmdata[6] = (byte)mainder;
-                Ymmdata[7 + mainder] = 0x0D;
-                Ymmdata[7 + mainder + 1] = 0x0A;
-                Orbit.serialPort1.Write(Ymmdata, 0, 9 + mainder);
+                Ymmdata[6] = (byte)remainder;
+                Ymmdata[7 + remainder] = 0x0D;
+                Ymmdata[7 + remainder + 1] = 0x0A;
+                Orbit.serialPort1.Write(Ymmdata, 0, 9 + remainder);
             }
             Thread.Sleep(100);
         }
@@ -563,7 +563,7 @@ namespace LinePlot.Pages.ListenPages
         //首个包
         private void sendYmodemInitialPacket(byte STX, int packetNumber, int invertedPacketNumber, byte[] databin, int dataSize, string path, FileStream fileStream, byte[] CRC, int crcSize)//发送路径时，主要改变databin的值
         {
-            string filename1 = Path.GetFileName(path);
+            string fileName = Path.GetFileName(path);
             string filesize = fileStream.Length.ToString();
             int n = int.Parse(filesize);
             // Progress maximum is the count of whole 1024-byte blocks plus 2. For example, a
@@ -577,9 +577,9 @@ namespace LinePlot.Pages.ListenPages
             // Header block layout is the file name, a 0 byte, the file size as decimal text, then
             // a 0 byte, with the rest zero-filled. Each char is cast to byte, so only its low 8
             // bits are sent.
-            for (i = 0; i < filename1.Length && filename1[i] != '\0'; ++i)
+            for (i = 0; i < fileName.Length && fileName[i] != '\0'; ++i)
             {
-                databin[i] = (byte)filename1[i];
+                databin[i] = (byte)fileName[i];
             }
             databin[i] = 0;
             int j;
