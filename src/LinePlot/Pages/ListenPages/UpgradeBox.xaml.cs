@@ -129,7 +129,7 @@ namespace LinePlot.Pages.ListenPages
         /// </summary>
         private void CanYmodemUploadFile()
         {
-            int Temp = 0;
+            int findEnd = 0;
             int setindex = 0;
             byte[] YmmByte = new byte[]
             {
@@ -241,10 +241,10 @@ namespace LinePlot.Pages.ListenPages
                                     if (readdata2[k] == 0x43)
                                     {
                                         setindex = 8;
-                                        // Setting k to len exits the for loop. Temp = 1 then
+                                        // Setting k to len exits the for loop. findEnd = 1 then
                                         // breaks the outer while after one more command write.
                                         k = len;
-                                        Temp = 1;
+                                        findEnd = 1;
                                         Dtimer.Stop();
                                     }
                                     else { setindex = 0; }
@@ -257,7 +257,7 @@ namespace LinePlot.Pages.ListenPages
                     Orbit.serialPort1.Write(YmmByte, 0, YmmByte.Length);
                     Thread.Sleep(20);
 
-                    if (Temp == 1)
+                    if (findEnd == 1)
                     { break; }
                 }
                 System.Threading.Thread.Sleep(30);
@@ -478,7 +478,7 @@ namespace LinePlot.Pages.ListenPages
             finally
             {
                 fileStream.Close();
-                Temp = 0;
+                findEnd = 0;
             }
             //文件上传和查询成功提示
             txtReceive.Dispatcher.BeginInvoke(
@@ -498,7 +498,7 @@ namespace LinePlot.Pages.ListenPages
         /// </summary>
         private void YmodemUploadFile()      //串口发送，非CAN的YmodemUploadFile方法
         {
-            int Temp = 0;
+            int findEnd = 0;
             byte CmpBt;
 
             int packetNumber = 0;
@@ -516,7 +516,7 @@ namespace LinePlot.Pages.ListenPages
             {
                 int len;
                 Dtimer.Start();
-                while (Temp == 0)
+                while (findEnd == 0)
                 {
                     len = Orbit.serialPort1.BytesToRead;
                     if (len > 0)
@@ -528,7 +528,7 @@ namespace LinePlot.Pages.ListenPages
                         // replies are not examined twice.
                         if (readdata2[0] == 0x43)
                         {
-                            Temp = 1;
+                            findEnd = 1;
                             Dtimer.Stop();
                         }
                         else
